@@ -43,6 +43,10 @@ namespace DivarIpCmdLet
             String tmpLocation = @"c:\temp\IxdalinAppliance";
             String bakLocation = @"c:\IxdalinAppliance_old";
             String finalLocation = @"c:\IxdalinAppliance";
+            if (!File.Exists(Location))
+            {
+                throw new RuntimeException("Cannot determine file at Location: " + Location);
+            }
             // The old backup must be gone before the move below, because Directory.Move fails when
             // the target already exists.
             if (Directory.Exists(bakLocation))
@@ -55,8 +59,8 @@ namespace DivarIpCmdLet
                 WriteVerbose("Delete tmp folder: " + tmpLocation);
                 Directory.Delete(tmpLocation, true);
             }
-            // This runs before Location is checked. On any later failure, the previous content
-            // exists only under bakLocation.
+            // Location was checked above. On any later failure, the previous content exists only
+            // under bakLocation.
             if (Directory.Exists(finalLocation))
             {
                 WriteVerbose("Move current folder " + finalLocation + " to " + bakLocation);
@@ -125,8 +129,8 @@ namespace DivarIpCmdLet
 
     /// <summary>
     /// A process-wide logger with every write serialized by m_lockobject. A new file starts when
-    /// none is open or when the next line would pass 50 MB. At most 25 files are kept, and names
-    /// are removed from the front of the scanned list first.
+    /// none is open or when the next line would pass 50 MB. At most 25 files are kept, and the
+    /// oldest time stamps are removed first.
     /// </summary>
     public class Logger
     {
@@ -281,8 +285,10 @@ namespace DivarIpCmdLet
                         createLogFile(logFileName, false);
                         filesList.Add(current);
                     }
-                    // Drops names from the front until at most 25 remain. A failed delete is
-                    // ignored, but the entry still leaves the list.
+                    // Sorted oldest first, since GetFiles returns no set order. Drops names from
+                    // the front until at most 25 remain. A failed delete is ignored, but the
+                    // entry still leaves the list.
+                    filesList.Sort();
                     while (filesList.Count > c_maxFileCount)
                     {
                         logFileName = getLogFileString(logFileLocation, filesList[0]);
@@ -347,7 +353,7 @@ namespace DivarIpCmdLet
     /// The first failing install ends the loop with an exception, so packages after it are not
     /// attempted.
     /// </summary>
-    [Cmdlet(VerbsCommon.Install, "DivarIpPackages")]
+    [Cmdlet(VerbsLifecycle.Install, "DivarIpPackages")]
     public class InstallPackages : Cmdlet
     {
         #region Parameters

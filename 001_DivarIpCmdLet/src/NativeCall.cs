@@ -4,7 +4,7 @@ namespace DivarIpCmdLet
 {
     public static class NativeCall
     {
-        const string DllFilePath = @"C:\devel\GIT\DivarIP\PackageManager\FWFileExtractor\x64\Debug\FWFileExtractor.dll";
+        const string DllFilePath = "FWFileExtractor";
 
         [DllImport(DllFilePath, CallingConvention = CallingConvention.Cdecl)]
         static extern ushort extractPackage(string srcPkg, string dstDir);

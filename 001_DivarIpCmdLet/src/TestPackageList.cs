@@ -101,9 +101,9 @@ namespace DivarIpCmdLet
       byte[] dataBytesSigned = encoding.GetBytes(data);
       byte[] signedData = StringToByteArray(signature);
 
-      // The cast requires the certificate to hold an RSA key. VerifyData hashes the remaining text
-      // with SHA-512 and checks it against the hex-decoded signature.
-      bool result = ((RSACryptoServiceProvider) cert2check.PublicKey.Key).VerifyData(dataBytesSigned, CryptoConfig.MapNameToOID("SHA512"), signedData);
+      // The certificate must hold an RSA key. VerifyData hashes the remaining text with SHA-512
+      // and checks it against the hex-decoded signature (PKCS#1 padding).
+      bool result = cert2check.GetRSAPublicKey().VerifyData(dataBytesSigned, signedData, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
 
       return result;
     }

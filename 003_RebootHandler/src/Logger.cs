@@ -196,8 +196,9 @@ namespace RebootHandler
                         createLogFile(filename,false);
                         logFilelist.Add(now);
                     }
-                    // A failed delete is ignored but its entry is still removed, so the loop
-                    // always ends.
+                    // Oldest first, since GetFiles returns no set order. A failed delete is
+                    // ignored but its entry is still removed, so the loop always ends.
+                    logFilelist.Sort();
                     while (logFilelist.Count > c_maxFileCount)
                     {
                         filename = getLogFileString(logFileLocation, logFilelist[0]);

@@ -82,7 +82,7 @@ namespace InstallService
 				ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
 				while (m_workerContinue)
 				{
-					NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream("127.0.0.1", "DSW_Pipe", PipeDirection.InOut);
+					NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(".", "DSW_Pipe", PipeDirection.InOut);
 					while (m_workerContinue)
 					{
 						try
@@ -126,7 +126,6 @@ namespace InstallService
 						processStartInfo.RedirectStandardOutput = true;
 						processStartInfo.RedirectStandardError = true;
 						processStartInfo.CreateNoWindow = true;
-						processStartInfo.LoadUserProfile = false;
 						Process process = Process.Start(processStartInfo);
 						process.WaitForExit();
 						Logger.log(Logger.LogType.Info, "Shutdown exited with code " + process.ExitCode);

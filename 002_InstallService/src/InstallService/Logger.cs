@@ -140,6 +140,7 @@ namespace InstallService
 						createLogFile(logFileName, append: false);
 						list.Add(now);
 					}
+					list.Sort();
 					while (list.Count > 25)
 					{
 						logFileName = getLogFileString(text2, list[0]);
