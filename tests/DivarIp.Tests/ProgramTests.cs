@@ -56,8 +56,7 @@ namespace DivarIp.Tests
         [Fact]
         public void ServiceFailsFastWithADumpWhenAnInstallIsRefused()
         {
-            Suite.Pwsh("Set-DivarIpInstallStatus -ContinueAfterReboot $false");
-            File.WriteAllText(Path.Combine(Suite.ConfigFolder, "PackageList.json"), Suite.PackageList);
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Suite.ConfigFolder).FullName, "PackageList.json"), Suite.PackageList);
             string dumps = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\CrashDumps\\Install_Service_";
             DateTime started = DateTime.UtcNow.AddSeconds(-1);
             using Process service = Suite.Start("service", out StringBuilder output);
