@@ -26,16 +26,23 @@ function Get-Option([string] $name) {
     if ($options -and $options.ContainsKey($name)) { $options[$name] }
 }
 
-# The modes of the package lists of the registered sources (or of those the call names).
-function Get-ListedMode {
+# The registered sources (name and location), or those of them that the call names.
+function Get-RequestedSource {
     $wanted = @($request.PackageSources)
     $sources = Read-State $script:SourcesFile
-    foreach ($sourceName in $sources.Keys) {
-        if ($wanted.Count -gt 0 -and $wanted -notcontains $sourceName) { continue }
-        $location = $sources[$sourceName]
-        if (-not (Test-Path -LiteralPath $location)) { continue }
-        foreach ($mode in (Get-Content -LiteralPath $location -Raw | ConvertFrom-Json).modes) {
-            $mode | Add-Member -NotePropertyName source -NotePropertyValue $sourceName -PassThru
+    foreach ($name in $sources.Keys) {
+        if ($wanted.Count -eq 0 -or $wanted -contains $name) {
+            [pscustomobject]@{ Name = $name; Location = $sources[$name] }
+        }
+    }
+}
+
+# The modes of the package lists of the requested sources.
+function Get-ListedMode {
+    foreach ($source in Get-RequestedSource) {
+        if (-not (Test-Path -LiteralPath $source.Location)) { continue }
+        foreach ($mode in (Get-Content -LiteralPath $source.Location -Raw | ConvertFrom-Json).modes) {
+            $mode | Add-Member -NotePropertyName source -NotePropertyValue $source.Name -PassThru
         }
     }
 }
@@ -70,12 +77,8 @@ function Add-PackageSource {
 }
 
 function Resolve-PackageSource {
-    $wanted = @($request.PackageSources)
-    $sources = Read-State $script:SourcesFile
-    foreach ($name in $sources.Keys) {
-        if ($wanted.Count -eq 0 -or $wanted -contains $name) {
-            New-PackageSource -Name $name -Location $sources[$name] -Trusted $false -Registered $true
-        }
+    foreach ($source in Get-RequestedSource) {
+        New-PackageSource -Name $source.Name -Location $source.Location -Trusted $false -Registered $true
     }
 }
 
