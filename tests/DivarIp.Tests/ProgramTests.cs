@@ -45,7 +45,7 @@ namespace DivarIp.Tests
             Peer("reboot");
             Suite.WaitFor(output, "Shutdown exited with code 0");
 
-            Assert.Equal("-r -f -t 10", File.ReadAllText(shutdownLog).Substring(0, 11));
+            Assert.Equal(@"-r -f -t 10 -m \\127.0.0.1", File.ReadAllLines(shutdownLog).Single());
             Assert.False(service.HasExited);
             Interrupt(service);
             Assert.True(service.WaitForExit(30000));
