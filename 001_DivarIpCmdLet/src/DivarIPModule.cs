@@ -96,7 +96,7 @@ namespace DivarIpCmdLet
                 WriteVerbose("FW file extracted, signature is valid. Start unzipping.");
                 // Expects the native step to leave IxdalinAppliance.zip directly in tmpLocation.
                 // Expand-Archive runs in its own PowerShell instance.
-                PowerShell powerShellInstance = PowerShell.Create();
+                using PowerShell powerShellInstance = PowerShell.Create();
                 Command cmd = new Command("Expand-Archive");
                 cmd.Parameters.Add("Path", tmpLocation + "/IxdalinAppliance.zip");
                 cmd.Parameters.Add("DestinationPath", finalLocation);
@@ -109,7 +109,7 @@ namespace DivarIpCmdLet
                 // exception message.
                 if (powerShellInstance.HadErrors)
                 {
-                    WriteObject(powerShellInstance.Streams.Error);
+                    WriteObject(powerShellInstance.Streams.Error.ToList());
                     throw new RuntimeException(powerShellInstance.Streams.Error[0].ToString());
                 }
                 WriteObject(psOutput);
@@ -197,8 +197,9 @@ namespace DivarIpCmdLet
         }
 
         /// <summary>
-        /// Loops until the StreamWriter opens, sleeping 500 ms between attempts, while the caller
-        /// holds m_lockobject. The header line records the assembly version.
+        /// Tries three times to open the StreamWriter, sleeping 500 ms after each failure, while the
+        /// caller holds m_lockobject. If it still fails, m_logWriter is null, lines only reach the
+        /// console, and the next log call tries again. The header line records the assembly version.
         /// </summary>
         private static void createLogFile(string logFileName, bool append)
         {
@@ -206,7 +207,7 @@ namespace DivarIpCmdLet
                 m_logWriter.Close();
 
             bool openFile = true;
-            while (openFile)
+            for (int attempt = 0; openFile && attempt < 3; attempt++)
             {
                 try
                 {
@@ -218,6 +219,7 @@ namespace DivarIpCmdLet
                 }
                 catch
                 {
+                    m_logWriter = null;
                     Thread.Sleep(500);
                 }
             }
@@ -258,7 +260,7 @@ namespace DivarIpCmdLet
                     logFileLocation += "/";
                     //read directoy and get all file with the correct name
                     DirectoryInfo dir = new DirectoryInfo(logFileLocation);
-                    FileInfo[] logfiles = dir.GetFiles();
+                    FileInfo[] logfiles = dir.Exists ? dir.GetFiles() : new FileInfo[0];
                     List<DateTime> filesList = new List<DateTime>();
                     foreach (FileInfo filename in logfiles)
                     {
@@ -395,7 +397,7 @@ namespace DivarIpCmdLet
             IEnumerable<GetPackageInfo.VersionInfo> versionInfos = info.Invoke<GetPackageInfo.VersionInfo>();
 
 
-            PowerShell ps = null;
+            using PowerShell ps = PowerShell.Create();
             Logger.log(Logger.LogType.Debug, "Entering Install-DivarIpPackages for package: " + Package);
             foreach (GetPackageInfo.VersionInfo vInfo in versionInfos)
             {
@@ -419,8 +421,6 @@ namespace DivarIpCmdLet
                     Logger.log(Logger.LogType.Debug, "Installing Package: " + vInfo.Name);
                     // One PowerShell instance is reused. Clearing Commands makes sure only the
                     // current Install-Package runs.
-                    if (ps == null)
-                        ps = PowerShell.Create();
                     ps.Commands.Clear();
                     var command = new Command("Install-Package");
 
@@ -438,7 +438,7 @@ namespace DivarIpCmdLet
                     if (ps.HadErrors)
                     {
                         Logger.log(Logger.LogType.Error, "Calling cmdlet returned an error: " + ps.Streams.Error[0].ToString());
-                        WriteObject(ps.Streams.Error);
+                        WriteObject(ps.Streams.Error.ToList());
                         throw new RuntimeException(ps.Streams.Error[0].ToString());
                     }
                     Logger.log(Logger.LogType.Info, "Calling cmdlet returned successfully: " + psOutput.Count.ToString());
@@ -713,8 +713,9 @@ namespace DivarIpCmdLet
 
         /// <summary>
         /// Loads lazily and caches only a document whose root is named configuration in any case. A
-        /// read or parse failure yields null and is retried on the next access. FileShare.ReadWrite
-        /// lets the file be read while another handle has it open for writing.
+        /// missing file yields null; a read or parse failure is thrown, so no setter overwrites
+        /// settings it could not read. FileShare.ReadWrite lets the file be read while another
+        /// handle has it open for writing.
         /// </summary>
         private XDocument Config
         {
@@ -737,7 +738,7 @@ namespace DivarIpCmdLet
                             return _config;
                         }
                     }
-                    catch (Exception)
+                    catch (FileNotFoundException)
                     {
                     }
                 }

@@ -26,14 +26,14 @@ namespace DivarIpCmdLet
             Logger.log(Logger.LogType.Debug, "Requesting Get-SystemMode");
 
             var configurationSettings = new Configuration();
-            PowerShell ps = PowerShell.Create();
+            using PowerShell ps = PowerShell.Create();
             var command = new Command("Find-Package");
             command.Parameters.Add(Constants.ListSystemModes);
             ps.Commands.AddCommand(command);
             Collection<PSObject> psOutput = ps.Invoke();
             if (ps.HadErrors)
             {
-                WriteObject(ps.Streams.Error);
+                foreach (ErrorRecord error in ps.Streams.Error) WriteError(error);
                 return;
             }
             bool installedModeFound = false;
@@ -145,7 +145,7 @@ namespace DivarIpCmdLet
             }
 
             //Create command for search of installed packages
-            var ps = PowerShell.Create();
+            using var ps = PowerShell.Create();
             var command = new Command("Get-Package");
             command.Parameters.Add(Constants.ProviderNameOption, Constants.ProviderNameValue);
             command.Parameters.Add(Constants.SystemModeOption, Mode);
@@ -154,7 +154,7 @@ namespace DivarIpCmdLet
             Collection<PSObject> psOutput = ps.Invoke();
             if (ps.HadErrors)
             {
-                WriteObject(ps.Streams.Error);
+                foreach (ErrorRecord error in ps.Streams.Error) WriteError(error);
                 return;
             }
             // Keyed by the raw Name member value, so matching follows that object's Equals. For
@@ -200,7 +200,7 @@ namespace DivarIpCmdLet
             psOutput = ps.Invoke();
             if (ps.HadErrors)
             {
-                WriteObject(ps.Streams.Error);
+                foreach (ErrorRecord error in ps.Streams.Error) WriteError(error);
                 return;
             }
             List<VersionInfo> ret = new List<VersionInfo>();

@@ -36,7 +36,7 @@ namespace DivarIpCmdLet
         Logger.log(Logger.LogType.Info, "Signature valid of json file: " + Location);
       }
 
-      PowerShell ps = PowerShell.Create();
+      using PowerShell ps = PowerShell.Create();
       Command command = new Command("Set-PackageSource");
       command.Parameters.Add(Constants.NameOption, Constants.SourceValue);
       command.Parameters.Add(Constants.ProviderNameOption, Constants.ProviderNameValue);
@@ -63,8 +63,8 @@ namespace DivarIpCmdLet
       // output, not by throwing.
       if ((ps.HadErrors && result == null) || !result.Any())
       {
-        Logger.log(Logger.LogType.Error, "Register of json file failed: " + ps.Streams.Error.FirstOrDefault().ToString());
-        WriteObject(ps.Streams.Error);
+        Logger.log(Logger.LogType.Error, "Register of json file failed: " + ps.Streams.Error.FirstOrDefault()?.ToString());
+        WriteObject(ps.Streams.Error.ToList());
       }
       else
       {

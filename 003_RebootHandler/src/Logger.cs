@@ -101,9 +101,10 @@ namespace RebootHandler
             {
                 m_logWriter.Close();
             }
-            // Retries every 500 ms until the file opens. The call does not return before that.
+            // Tries three times, 500 ms apart. If the file still does not open, m_logWriter is null,
+            // lines only reach the console, and the next log call tries again.
             bool tryAgain = true;
-            while (tryAgain)
+            for (int attempt = 0; tryAgain && attempt < 3; attempt++)
             {
                 try
                 {
@@ -116,6 +117,7 @@ namespace RebootHandler
                 }
                 catch
                 {
+                    m_logWriter = null;
                     //Only to do some wait
                     System.Threading.Thread.Sleep(500);
                 }
@@ -163,7 +165,7 @@ namespace RebootHandler
 
                     // Collect the existing log files from the log directory
                     DirectoryInfo di = new DirectoryInfo(logFileLocation);
-                    FileInfo[] list = di.GetFiles();
+                    FileInfo[] list = di.Exists ? di.GetFiles() : new FileInfo[0];
 
                     List<DateTime> logFilelist = new List<DateTime>();
                     foreach (FileInfo file in list)

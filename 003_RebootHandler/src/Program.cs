@@ -15,32 +15,39 @@ namespace RebootHandler
         /// </summary>
         private static bool ContinueInstall(){
             Logger.log(Logger.LogType.Debug, "Check continue install ");
-            PowerShell ps = PowerShell.Create();
+            using PowerShell ps = PowerShell.Create();
             ps.AddCommand("");
             bool continueInstall = false;
             bool isLocal = false;
             ps.Commands.Clear();
             ps.Commands.AddCommand("Get-DivarIpInstallStatus");
-            var result = ps.Invoke();
-            if (!ps.HadErrors)
+            try
             {
-                // Expects at least two output objects: a bool for the pending install, then the
-                // remote address as a string.
-                continueInstall = (bool)result[0].BaseObject;
-                string remoteAddress = (string)result[1].BaseObject;
-                if (new string[] { "::1", "127.0.0.1", "localhost" }.Any(s => remoteAddress.Contains(s)))
+                var result = ps.Invoke();
+                if (!ps.HadErrors)
                 {
-                    isLocal = true;
-                    Logger.log(Logger.LogType.Debug, "found with address "+remoteAddress+" and continue install " + continueInstall);
+                    // Expects at least two output objects: a bool for the pending install, then the
+                    // remote address as a string.
+                    continueInstall = (bool)result[0].BaseObject;
+                    string remoteAddress = (string)result[1].BaseObject;
+                    if (new string[] { "::1", "127.0.0.1", "localhost" }.Any(s => remoteAddress.Contains(s)))
+                    {
+                        isLocal = true;
+                        Logger.log(Logger.LogType.Debug, "found with address "+remoteAddress+" and continue install " + continueInstall);
+                    }
+                    else
+                    {
+                        Logger.log(Logger.LogType.Debug, "not found with address " + remoteAddress + " and continue install " + continueInstall);
+                    }
                 }
                 else
                 {
-                    Logger.log(Logger.LogType.Debug, "not found with address " + remoteAddress + " and continue install " + continueInstall);
+                    Logger.log(Logger.LogType.Error, "Error on ps execute: " + ps.Streams.Error[0]);
                 }
             }
-            else
+            catch (Exception ex)
             {
-                Logger.log(Logger.LogType.Error, "Error on ps execute: " + ps.Streams.Error[0]);
+                Logger.log(Logger.LogType.Error, "Error on ps execute: " + ex.Message);
             }
             return continueInstall && isLocal;
         }

@@ -31,6 +31,17 @@ namespace DivarIp.Tests
         }
 
         [Fact]
+        public void InstallStatusLeavesAConfigFileItCannotReadAlone()
+        {
+            string config = Path.Combine(Directory.CreateDirectory(Suite.ConfigFolder).FullName, "cmdlet.config");
+            const string unfinished = "<configuration>\n  <mode>Recorder</mode>\n  <version>1.2</version>\n";
+            File.WriteAllText(config, unfinished);
+
+            Assert.Contains("Unexpected end of file", Suite.PwshError("Set-DivarIpInstallStatus -ContinueAfterReboot $true -RemoteHost localhost"));
+            Assert.Equal(unfinished, File.ReadAllText(config));
+        }
+
+        [Fact]
         public void InstallStatusWithoutRemoteHostDropsTheStoredHost()
         {
             Suite.Pwsh("Set-DivarIpInstallStatus -ContinueAfterReboot $true -RemoteHost localhost");

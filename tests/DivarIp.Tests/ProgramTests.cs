@@ -27,6 +27,20 @@ namespace DivarIp.Tests
             return reply;
         }
 
+        /// <summary>Serves DSW_Pipe once from another account (nobody) and sends the command.</summary>
+        private static void ForeignPeer(string command)
+        {
+            const string serve = "use Socket; my $path = ($ENV{TMPDIR} // '/tmp') . '/CoreFxPipe_DSW_Pipe';"
+                + " socket(my $server, AF_UNIX, SOCK_STREAM, 0) or die; bind($server, pack_sockaddr_un($path)) or die;"
+                + " listen($server, 1); accept(my $client, $server); close $server; unlink $path;"
+                + " syswrite($client, $ARGV[0]); 1 while sysread($client, my $reply, 4096);";
+            var info = new ProcessStartInfo("setpriv");
+            foreach (string arg in new[] { "--reuid=nobody", "--regid=nogroup", "--clear-groups", "perl", "-e", serve, command })
+                info.ArgumentList.Add(arg);
+            using Process peer = Process.Start(info);
+            peer.WaitForExit();
+        }
+
         private static void Interrupt(Process process)
         {
             Process.Start("kill", "-INT " + process.Id).WaitForExit();
@@ -42,6 +56,8 @@ namespace DivarIp.Tests
 
             Peer("bogus");
             Suite.WaitFor(output, "Recv invalid command");
+            ForeignPeer("reboot");
+            Suite.WaitFor(output, "not owned by the current user");
             Peer("reboot");
             Suite.WaitFor(output, "Shutdown exited with code 0");
 
@@ -96,6 +112,14 @@ namespace DivarIp.Tests
             Assert.Contains("not found with address workstation7 and continue install True", output);
             Assert.Contains("Starting Software Center not necessary", output);
             Assert.Equal("kept", File.ReadAllText(shortcut));
+
+            // Get-DivarIpInstallStatus fails on a config file it cannot read: no pending install.
+            File.WriteAllText(Path.Combine(Suite.ConfigFolder, "cmdlet.config"), "<configuration>\n  <continueFlag>true</continueFlag>\n");
+            (exitCode, output) = Suite.Run("reboothandler");
+
+            Assert.Equal(0, exitCode);
+            Assert.Contains("Error on ps execute: Unexpected end of file", output);
+            Assert.Contains("Starting Software Center not necessary", output);
         }
 
         [Fact]
@@ -108,6 +132,34 @@ namespace DivarIp.Tests
             var source = Suite.Pwsh("Get-PackageSource -ProviderName DivarIP").Single();
             Assert.Equal("DIPTest", source.Properties["Name"].Value);
             Assert.Equal("C:\\Temp\\DIPTest.json", source.Properties["Location"].Value);
+        }
+
+        [Theory]
+        [InlineData("pwsh")]
+        [InlineData("reboothandler")]
+        [InlineData("service")]
+        public void LoggingCarriesOnWhenTheLogFolderCannotBeMade(string part)
+        {
+            if (Directory.Exists(Suite.LogFolder))
+                Directory.Delete(Suite.LogFolder, true);
+            File.WriteAllText(Suite.LogFolder, "a file where the log folder belongs");
+            try
+            {
+                using Process process = Suite.Start(part, out StringBuilder output, part == "pwsh" ? new[] { "Get-DivarIpInstallStatus" } : new string[0]);
+                if (part == "service")
+                {
+                    Suite.WaitFor(output, "In OnStart.");
+                    Interrupt(process);
+                }
+                Assert.True(process.WaitForExit(60000), part + " did not end");
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("Cannot write to log directory", output.ToString());
+            }
+            finally
+            {
+                File.Delete(Suite.LogFolder);
+            }
         }
 
         [Theory]

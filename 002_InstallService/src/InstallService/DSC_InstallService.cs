@@ -70,6 +70,8 @@ namespace InstallService
 			SetServiceStatus(base.ServiceHandle, ref serviceStatus);
 			Logger.log(Logger.LogType.Debug, "In OnStart.");
 			m_worker = new Thread(CheckForTaskFromIIS);
+			// A worker blocked on the pipe must not keep the process alive once the service stopped.
+			m_worker.IsBackground = true;
 			m_worker.Start();
 			serviceStatus.dwCurrentState = ServiceState.SERVICE_RUNNING;
 			SetServiceStatus(base.ServiceHandle, ref serviceStatus);
@@ -82,7 +84,8 @@ namespace InstallService
 				ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
 				while (m_workerContinue)
 				{
-					NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(".", "DSW_Pipe", PipeDirection.InOut);
+					// Only a pipe server running under the service's own account is accepted.
+					NamedPipeClientStream namedPipeClientStream = new NamedPipeClientStream(".", "DSW_Pipe", PipeDirection.InOut, PipeOptions.CurrentUserOnly);
 					while (m_workerContinue)
 					{
 						try
@@ -99,6 +102,7 @@ namespace InstallService
 					}
 					if (!m_workerContinue)
 					{
+						namedPipeClientStream.Close();
 						return;
 					}
 					byte[] array = new byte[1024];
@@ -143,8 +147,8 @@ namespace InstallService
 						string value;
 						if (m_powershellWrite.HadErrors)
 						{
-							Logger.log(Logger.LogType.Error, "Install package " + text + " failed with error " + m_powershellWrite.Streams.Error);
-							value = m_powershellWrite.Streams.Error.ToString();
+							Logger.log(Logger.LogType.Error, "Install package " + text + " failed with error " + string.Join(Environment.NewLine, m_powershellWrite.Streams.Error));
+							value = string.Join(Environment.NewLine, m_powershellWrite.Streams.Error);
 						}
 						else
 						{

@@ -75,7 +75,7 @@ namespace InstallService
 				m_logWriter.Close();
 			}
 			bool flag = true;
-			while (flag)
+			for (int attempt = 0; flag && attempt < 3; attempt++)
 			{
 				try
 				{
@@ -86,6 +86,7 @@ namespace InstallService
 				}
 				catch
 				{
+					m_logWriter = null;
 					Thread.Sleep(500);
 				}
 			}
@@ -117,7 +118,7 @@ namespace InstallService
 					}
 					text2 += "/";
 					DirectoryInfo directoryInfo = new DirectoryInfo(text2);
-					FileInfo[] files = directoryInfo.GetFiles();
+					FileInfo[] files = directoryInfo.Exists ? directoryInfo.GetFiles() : new FileInfo[0];
 					List<DateTime> list = new List<DateTime>();
 					FileInfo[] array = files;
 					foreach (FileInfo fileInfo in array)
