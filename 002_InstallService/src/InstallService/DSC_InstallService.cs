@@ -147,8 +147,8 @@ namespace InstallService
 						string value;
 						if (m_powershellWrite.HadErrors)
 						{
-							Logger.log(Logger.LogType.Error, "Install package " + text + " failed with error " + string.Join(Environment.NewLine, m_powershellWrite.Streams.Error));
 							value = string.Join(Environment.NewLine, m_powershellWrite.Streams.Error);
+							Logger.log(Logger.LogType.Error, "Install package " + text + " failed with error " + value);
 						}
 						else
 						{
