@@ -74,15 +74,15 @@ namespace InstallService
 			{
 				m_logWriter.Close();
 			}
-			bool flag = true;
-			for (int attempt = 0; flag && attempt < 3; attempt++)
+			bool openFile = true;
+			for (int attempt = 0; openFile && attempt < 3; attempt++)
 			{
 				try
 				{
 					m_logWriter = new StreamWriter(logFileName, append);
-					flag = false;
-					string value = $"{DateTime.Now};[{LogType.Info}];{Assembly.GetExecutingAssembly().GetName().Version}";
-					m_logWriter.WriteLine(value);
+					openFile = false;
+					string package = $"{DateTime.Now};[{LogType.Info}];{Assembly.GetExecutingAssembly().GetName().Version}";
+					m_logWriter.WriteLine(package);
 				}
 				catch
 				{
@@ -94,7 +94,7 @@ namespace InstallService
 
 		private static string getLogFileString(string logFileLocation, DateTime dt)
 		{
-			return logFileLocation + dt.ToString("yyyy-MM-dd_HH-mm-ss") + "_DSC_InstallService.log";
+			return logFileLocation + dt.ToString(c_dateTimeString) + "_DSC_InstallService.log";
 		}
 
 		public static void log(LogType type, string context, string message)
@@ -102,50 +102,49 @@ namespace InstallService
 			lock (m_lockobject)
 			{
 				DateTime now = DateTime.Now;
-				string text = $"{now.ToString("yyyy-MM-dd_HH-mm-ss")};[{type.ToString()}];{((context == null) ? "" : (context + ";"))}{message}";
-				int num = text.Length + 2;
-				if (m_logWriter == null || s_currentDataSize + num > 10485760)
+				string package = $"{now.ToString(c_dateTimeString)};[{type}];{((context == null) ? "" : (context + ";"))}{message}";
+				int currentPackageSize = package.Length + 2;
+				if (m_logWriter == null || s_currentDataSize + currentPackageSize > c_maxFileSize)
 				{
-					string text2 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Ixdalin\\DivarIP\\log";
-					text2 = text2.Replace('\\', '/');
-					if (text2.EndsWith("/"))
+					string logFileLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Ixdalin\\DivarIP\\log";
+					logFileLocation = logFileLocation.Replace('\\', '/');
+					if (logFileLocation.EndsWith("/"))
 					{
-						text2 = text2.Substring(0, text2.Length - 1);
+						logFileLocation = logFileLocation.Substring(0, logFileLocation.Length - 1);
 					}
-					if (!createLogDirectory(text2))
+					if (!createLogDirectory(logFileLocation))
 					{
-						Console.Error.WriteLine("Cannot write to log directory {0}", text2);
+						Console.Error.WriteLine("Cannot write to log directory {0}", logFileLocation);
 					}
-					text2 += "/";
-					DirectoryInfo directoryInfo = new DirectoryInfo(text2);
+					logFileLocation += "/";
+					DirectoryInfo directoryInfo = new DirectoryInfo(logFileLocation);
 					FileInfo[] files = directoryInfo.Exists ? directoryInfo.GetFiles() : new FileInfo[0];
-					List<DateTime> list = new List<DateTime>();
-					FileInfo[] array = files;
-					foreach (FileInfo fileInfo in array)
+					List<DateTime> filesList = new List<DateTime>();
+					foreach (FileInfo fileInfo in files)
 					{
-						if (fileInfo.Name.Contains("InstallService") && DateTime.TryParseExact(fileInfo.Name.Substring(0, "yyyy-MM-dd_HH-mm-ss".Length), "yyyy-MM-dd_HH-mm-ss", c_enUs, DateTimeStyles.None, out var result))
+						if (fileInfo.Name.Contains("InstallService") && DateTime.TryParseExact(fileInfo.Name.Substring(0, c_dateTimeString.Length), c_dateTimeString, c_enUs, DateTimeStyles.None, out var dt))
 						{
-							list.Add(result);
+							filesList.Add(dt);
 						}
 					}
-					string logFileName = getLogFileString(text2, now);
+					string logFileName = getLogFileString(logFileLocation, now);
 					if (m_logWriter == null)
 					{
 						s_currentDataSize = 0L;
 						createLogFile(logFileName, append: false);
-						list.Add(now);
+						filesList.Add(now);
 					}
-					else if (s_currentDataSize + num > 10485760)
+					else if (s_currentDataSize + currentPackageSize > c_maxFileSize)
 					{
 						s_currentDataSize = 0L;
 						createLogFile(logFileName, append: false);
-						list.Add(now);
+						filesList.Add(now);
 					}
-					list.Sort();
-					while (list.Count > 25)
+					filesList.Sort();
+					while (filesList.Count > c_maxFileCount)
 					{
-						logFileName = getLogFileString(text2, list[0]);
-						list.RemoveAt(0);
+						logFileName = getLogFileString(logFileLocation, filesList[0]);
+						filesList.RemoveAt(0);
 						try
 						{
 							File.Delete(logFileName);
@@ -157,10 +156,10 @@ namespace InstallService
 				}
 				try
 				{
-					Console.WriteLine("#####" + text + "#####");
-					m_logWriter.WriteLine(text);
+					Console.WriteLine("#####" + package + "#####");
+					m_logWriter.WriteLine(package);
 					m_logWriter.Flush();
-					s_currentDataSize += num;
+					s_currentDataSize += currentPackageSize;
 				}
 				catch (Exception)
 				{
