@@ -81,7 +81,7 @@ namespace InstallService
 		{
 			try
 			{
-				ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
+				ASCIIEncoding encoding = new ASCIIEncoding();
 				while (m_workerContinue)
 				{
 					// Only a pipe server running under the service's own account is accepted.
@@ -105,22 +105,22 @@ namespace InstallService
 						namedPipeClientStream.Close();
 						return;
 					}
-					byte[] array = new byte[1024];
-					int count = namedPipeClientStream.Read(array, 0, array.Length);
-					string text = aSCIIEncoding.GetString(array);
-					text = text.Substring(0, count);
-					Logger.log(Logger.LogType.Debug, "Got data: " + text);
-					int num = text.IndexOf(" ");
-					string text2;
-					if (num < 0)
+					byte[] buffer = new byte[1024];
+					int count = namedPipeClientStream.Read(buffer, 0, buffer.Length);
+					string message = encoding.GetString(buffer);
+					message = message.Substring(0, count);
+					Logger.log(Logger.LogType.Debug, "Got data: " + message);
+					int spaceIndex = message.IndexOf(" ");
+					string commandName;
+					if (spaceIndex < 0)
 					{
-						text2 = text;
+						commandName = message;
 					}
 					else
 					{
-						text2 = text.Substring(0, num);
+						commandName = message.Substring(0, spaceIndex);
 					}
-					if (text2 == "reboot")
+					if (commandName == "reboot")
 					{
 						ProcessStartInfo processStartInfo = new ProcessStartInfo();
 						processStartInfo.FileName = "C:\\Windows\\System32\\shutdown.exe";
@@ -134,30 +134,30 @@ namespace InstallService
 						process.WaitForExit();
 						Logger.log(Logger.LogType.Info, "Shutdown exited with code " + process.ExitCode);
 					}
-					else if (text2 == "install")
+					else if (commandName == "install")
 					{
-						string text3 = text.Substring(num + 1);
+						string package = message.Substring(spaceIndex + 1);
 						Command command = new Command("Install-DivarIpPackages");
-						command.Parameters.Add("Package", text3);
+						command.Parameters.Add("Package", package);
 						m_powershellWrite.Commands.Clear();
 						m_powershellWrite.Commands.AddCommand(command);
-						Logger.log(Logger.LogType.Info, "Install package: " + text3);
+						Logger.log(Logger.LogType.Info, "Install package: " + package);
 						m_powershellWrite.Invoke();
-						Logger.log(Logger.LogType.Info, "Install package returned for " + text3);
-						string value;
+						Logger.log(Logger.LogType.Info, "Install package returned for " + package);
+						string reply;
 						if (m_powershellWrite.HadErrors)
 						{
-							value = string.Join(Environment.NewLine, m_powershellWrite.Streams.Error);
-							Logger.log(Logger.LogType.Error, "Install package " + text + " failed with error " + value);
+							reply = string.Join(Environment.NewLine, m_powershellWrite.Streams.Error);
+							Logger.log(Logger.LogType.Error, "Install package " + message + " failed with error " + reply);
 						}
 						else
 						{
-							Logger.log(Logger.LogType.Info, "Install package returned successfully for " + text);
-							value = "ok";
+							Logger.log(Logger.LogType.Info, "Install package returned successfully for " + message);
+							reply = "ok";
 						}
-						byte[] bytes = aSCIIEncoding.GetBytes(value);
+						byte[] bytes = encoding.GetBytes(reply);
 						namedPipeClientStream.Write(bytes, 0, bytes.Length);
-						Logger.log(Logger.LogType.Debug, "Client send: " + value);
+						Logger.log(Logger.LogType.Debug, "Client send: " + reply);
 					}
 					else
 					{
@@ -166,11 +166,11 @@ namespace InstallService
 					namedPipeClientStream.Close();
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Logger.log(Logger.LogType.Error, ex2.Message);
+				Logger.log(Logger.LogType.Error, ex.Message);
 				MiniDumper.Write(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\CrashDumps\\Install_Service_" + DateTime.UtcNow.ToString("yyyy-MM-dd_HH.mm.ss") + ".dmp");
-				Environment.FailFast("Fatal error", ex2);
+				Environment.FailFast("Fatal error", ex);
 			}
 		}
 
@@ -195,7 +195,7 @@ namespace InstallService
 		{
 			InitialSessionState initialSessionState = InitialSessionState.CreateDefault();
 			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "WindowsPowerShell", "Modules", "DivarIpCmdLet");
-			initialSessionState.ImportPSModule(new string[1] { path });
+			initialSessionState.ImportPSModule(new string[] { path });
 			Runspace runspace = RunspaceFactory.CreateRunspace(initialSessionState);
 			runspace.Open();
 			PowerShell powerShell = PowerShell.Create();

@@ -6,7 +6,7 @@ namespace InstallService
 	{
 		private static void Main()
 		{
-			ServiceBase.Run(new ServiceBase[1]
+			ServiceBase.Run(new ServiceBase[]
 			{
 				new DSC_InstallService()
 			});

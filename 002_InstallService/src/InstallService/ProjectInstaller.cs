@@ -48,7 +48,7 @@ namespace InstallService
 			DSC_InstallService.ServiceName = "DSC_InstallService";
 			DSC_InstallService.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
 			DSC_InstallService.AfterInstall += new InstallEventHandler(ServiceInstaller1_AfterInstall);
-			base.Installers.AddRange(new Installer[2] { serviceProcessInstaller1, DSC_InstallService });
+			base.Installers.AddRange(new Installer[] { serviceProcessInstaller1, DSC_InstallService });
 		}
 	}
 }
