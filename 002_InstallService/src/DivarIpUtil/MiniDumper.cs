@@ -11,7 +11,7 @@ namespace DivarIpUtil
 		{
 			public uint ThreadId;
 
-			public IntPtr ExceptioonPointers;
+			public IntPtr ExceptionPointers;
 
 			[MarshalAs(UnmanagedType.Bool)]
 			public bool ClientPointers;
@@ -66,7 +66,7 @@ namespace DivarIpUtil
 			MiniDumpExceptionInformation expParam = default(MiniDumpExceptionInformation);
 			expParam.ThreadId = GetCurrentThreadId();
 			expParam.ClientPointers = false;
-			expParam.ExceptioonPointers = Marshal.GetExceptionPointers();
+			expParam.ExceptionPointers = Marshal.GetExceptionPointers();
 			return MiniDumpWriteDump(GetCurrentProcess(), GetCurrentProcessId(), fileStream.SafeFileHandle.DangerousGetHandle(), (uint)dumpTyp, ref expParam, IntPtr.Zero, IntPtr.Zero);
 		}
 	}
