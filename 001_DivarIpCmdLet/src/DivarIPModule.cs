@@ -246,8 +246,8 @@ namespace DivarIpCmdLet
                                                 (context == null) ? ("") : (context + ";"),
                                                 message);
                 // Adds 2 for the line break. For example, a 98-character line counts as 100.
-                int currrentPackageSize = package.Length + 2;
-                if ((m_logWriter == null) || (s_currentDataSize + (currrentPackageSize) > c_maxFileSize))
+                int currentPackageSize = package.Length + 2;
+                if ((m_logWriter == null) || (s_currentDataSize + (currentPackageSize) > c_maxFileSize))
                 {
                     string logFileLocation = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Ixdalin\DivarIP\log";
                     // Normalizes to '/' and drops any trailing slash, so exactly one '/' is
@@ -281,7 +281,7 @@ namespace DivarIpCmdLet
                         createLogFile(logFileName, false);
                         filesList.Add(current);
                     }
-                    else if (s_currentDataSize + currrentPackageSize > c_maxFileSize)
+                    else if (s_currentDataSize + currentPackageSize > c_maxFileSize)
                     {
                         s_currentDataSize = 0;
                         createLogFile(logFileName, false);
@@ -312,7 +312,7 @@ namespace DivarIpCmdLet
                     Console.WriteLine("#####" + package + "#####");
                     m_logWriter.WriteLine(package);
                     m_logWriter.Flush();
-                    s_currentDataSize += currrentPackageSize;
+                    s_currentDataSize += currentPackageSize;
                 }
                 catch (Exception)
                 {
