@@ -16,10 +16,8 @@ namespace RebootHandler
         private static bool ContinueInstall(){
             Logger.log(Logger.LogType.Debug, "Check continue install ");
             using PowerShell ps = PowerShell.Create();
-            ps.AddCommand("");
             bool continueInstall = false;
             bool isLocal = false;
-            ps.Commands.Clear();
             ps.Commands.AddCommand("Get-DivarIpInstallStatus");
             try
             {
