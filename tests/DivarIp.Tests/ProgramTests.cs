@@ -142,6 +142,7 @@ namespace DivarIp.Tests
         {
             if (Directory.Exists(Suite.LogFolder))
                 Directory.Delete(Suite.LogFolder, true);
+            Directory.CreateDirectory(Suite.DivarIpData);
             File.WriteAllText(Suite.LogFolder, "a file where the log folder belongs");
             try
             {
