@@ -6,9 +6,14 @@ using Xunit;
 namespace DivarIp.Tests
 {
     /// <summary>The module's jobs, run in pwsh's way, and the rules they rest on.</summary>
-    public class CmdletTests
+    public class CmdletTests : IDisposable
     {
         public CmdletTests()
+        {
+            Suite.Reset();
+        }
+
+        public void Dispose()
         {
             Suite.Reset();
         }

@@ -8,9 +8,14 @@ using Xunit;
 namespace DivarIp.Tests
 {
     /// <summary>The built programs, started by the README's commands.</summary>
-    public class ProgramTests
+    public class ProgramTests : IDisposable
     {
         public ProgramTests()
+        {
+            Suite.Reset();
+        }
+
+        public void Dispose()
         {
             Suite.Reset();
         }

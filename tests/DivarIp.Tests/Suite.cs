@@ -77,7 +77,7 @@ namespace DivarIp.Tests
             return Assert.ThrowsAny<Exception>(() => Pwsh(script)).Message;
         }
 
-        /// <summary>Forgets the stored mode, install status, package sources and installed packages.</summary>
+        /// <summary>Forgets the stored mode, install status, package sources and installed packages; run as a test begins and ends.</summary>
         public static void Reset()
         {
             foreach (string folder in new[] { ConfigFolder, Path.Combine(DivarIpData, "provider") })
